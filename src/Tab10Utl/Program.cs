@@ -27,7 +27,7 @@ namespace Tab10Utl
             }
             if (args[0].Equals(GetInfoOption))
             {
-                OutputStoreInfo(); // ストア情報取得
+                return OutputStoreInfo(); // ストア情報取得
             }
             else if (args[0].Equals(GetRecvOption))
             {

@@ -43,6 +43,10 @@ namespace Tab10Utl.Tests
                 Array.Sort(lines, StringComparer.Ordinal);
                 Assert.Equal(expected, lines);
             }
+
+            // パッケージの問い合わせが失敗したら 1 を返す
+            Directory.CreateDirectory(Path.Combine(windowsApps, "Deleted"));
+            Assert.Equal(1, Program.Main(new[] { "/getinfo" }));
         }
 
         [Fact]
