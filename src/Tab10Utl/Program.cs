@@ -37,8 +37,6 @@ namespace Tab10Utl
             {
                 return 1; // 引数が不正
             }
-
-            return 0;
         }
 
         /// <summary>
