@@ -123,22 +123,22 @@ namespace Tab10Utl
                 XmlDocument manifest = new XmlDocument();
                 manifest.Load(manifestPath);
                 string displayRaw = manifest.GetElementsByTagName("DisplayName")[0].InnerText;
-                string displayName2 = "";
+                string resolvedDisplayName = "";
                 if (displayRaw.Contains("ms-resource:") && !displayRaw.Contains("/"))
                 {
                     string xmlResourceName = displayRaw.Substring("ms-resource:".Length);
                     string uri = "ms-resource://" + package.Id.Name + "/resources/" + xmlResourceName;
-                    displayName2 = ExtractStringFromPRIFile(resourcePath, uri);
+                    resolvedDisplayName = ExtractStringFromPRIFile(resourcePath, uri);
                 }
                 else if (displayRaw.Contains("ms-resource:"))
                 {
-                    displayName2 = ExtractStringFromPRIFile(resourcePath, displayRaw);
+                    resolvedDisplayName = ExtractStringFromPRIFile(resourcePath, displayRaw);
                 }
                 else
                 {
-                    displayName2 = displayRaw;
+                    resolvedDisplayName = displayRaw;
                 }
-                displayName = "DisplayName: " + displayName2;
+                displayName = "DisplayName: " + resolvedDisplayName;
             }
             catch (Exception) { displayName = String.Format("DisplayName: {0}", ""); }
 
