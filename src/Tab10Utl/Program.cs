@@ -140,7 +140,7 @@ namespace Tab10Utl
                 }
                 displayName = "DisplayName: " + resolvedDisplayName;
             }
-            catch (Exception) { displayName = String.Format("DisplayName: {0}", ""); }
+            catch (Exception) { displayName = "DisplayName: "; }
 
             // バージョンを文字列型で取得する
             PackageVersion packageVersion = package.Id.Version;
