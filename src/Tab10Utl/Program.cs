@@ -181,7 +181,7 @@ namespace Tab10Utl
         }
 
         /// <summary>
-        /// pathToPriFileで指定するリソースファイルから文字列リソースを取得する
+        /// pathToPRIで指定するリソースファイルから文字列リソースを取得する
         /// </summary>
         internal static string ExtractStringFromPRIFile(string pathToPRI, string resourceKey)
         {
