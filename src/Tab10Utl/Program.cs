@@ -44,7 +44,7 @@ namespace Tab10Utl
         /// </summary>
         private static int OutputStoreInfo()
         {
-            string outputPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lorvolin", "pcinfo"), "SetTab10temp.txt");
+            string outputPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lorvolin", "pcinfo", "SetTab10temp.txt");
 
             // ストア情報のファイルを削除する
             if (File.Exists(outputPath))
